@@ -247,17 +247,3 @@ internal sealed class PayloadFile {
     internal readonly long Bytes;
     internal PayloadFile(string name, string sha256, long bytes) { Name = name; Sha256 = sha256; Bytes = bytes; }
 }
-
-internal static class EmbeddedBuild {
-    internal const string PayloadSha256 = "4e29d00f97ab4aa5fc4fac0e2c05490c8ff76d913f48dcb7cacd834066edef51";
-    internal static readonly PayloadFile[] Files = new PayloadFile[] {
-        new PayloadFile("blue-star-helper.exe", "a7bf93e9cf0e19942dfb20f97273358d3226c75e57742c300f63042d4d1ea419", 7093760L),
-        new PayloadFile("resources/KCP-LICENSE.txt", "6587fd02a924b97dbd6758b0573ddec056fb494a84f3709c5aaa33ce1f7f029c", 1090L),
-        new PayloadFile("resources/kcp_bridge.dll", "adc0384782acb51528a038a85d8a9907f8c4a8b8a10ca45eca9f03de4f8dbe43", 148992L),
-        new PayloadFile("resources/mappings.json", "f07a39a2e856bb6119894bbc15505037ceea5a3bba354d15cfbe6647d9a133e7", 6526L),
-        new PayloadFile("resources/THIRD_PARTY_NOTICES.txt", "133a7978e554d55ee056012c7cf7f3d2e6be05adcc84b8a3a17321b75a8f6edc", 17879L),
-        new PayloadFile("resources/WinDivert-LICENSE.txt", "14a0cb5214d536e4fdae6aa3f5696f981eeda106cd026e9794bba489ee79d628", 61349L),
-        new PayloadFile("resources/WinDivert.dll", "c1e060ee19444a259b2162f8af0f3fe8c4428a1c6f694dce20de194ac8d7d9a2", 47616L),
-        new PayloadFile("resources/WinDivert64.sys", "8da085332782708d8767bcace5327a6ec7283c17cfb85e40b03cd2323a90ddc2", 94144L)
-    };
-}
