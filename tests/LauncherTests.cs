@@ -10,6 +10,8 @@ public sealed class LauncherTests : IDisposable {
     private const string ProductName = "蓝色星原奇波工具箱";
     private static readonly string LauncherPath = Path.Combine(AppContext.BaseDirectory, "Launcher.exe");
     private static readonly Assembly LauncherAssembly = Assembly.LoadFile(LauncherPath);
+    private static readonly byte[] PayloadZip = ReadPayloadZip();
+    private static readonly string PayloadHash = Convert.ToHexStringLower(SHA256.HashData(PayloadZip));
     private readonly string home = Directory.CreateTempSubdirectory("launcher-test-").FullName;
     private readonly List<Process> started = new List<Process>();
 
@@ -27,7 +29,7 @@ public sealed class LauncherTests : IDisposable {
     [Fact]
     public void StartRunsTheHelperFromThePayloadFolderAndPassesOnItsExitCode() {
         Process launcher = Launch(home);
-        string helperPath = Path.Combine(Runtime(home), PayloadHash(), "blue-star-helper.exe");
+        string helperPath = Path.Combine(Runtime(home), PayloadHash, "blue-star-helper.exe");
         int helperId = WaitFor(() => HelperIds().FirstOrDefault(id => CommandLine(id).Contains(helperPath)), "the helper");
         using (Process helper = Process.GetProcessById(helperId)) { helper.Kill(); }
         Assert.True(launcher.WaitForExit(60000));
@@ -39,7 +41,7 @@ public sealed class LauncherTests : IDisposable {
     public void VerifyOnlyUnpacksThePayloadWithoutStartingTheHelperAndRefusesALinkedFolder() {
         Assert.Equal(0, Run(home, "--verify-only"));
         Assert.Empty(HelperIds());
-        AssertHoldsPayload(Path.Combine(Runtime(home), PayloadHash()));
+        AssertHoldsPayload(Path.Combine(Runtime(home), PayloadHash));
 
         // The launcher must exit by itself, so a dialog waiting for OK would fail the run.
         string target = Directory.CreateDirectory(Path.Combine(home, "target")).FullName;
@@ -51,7 +53,7 @@ public sealed class LauncherTests : IDisposable {
 
     [Fact]
     public void AVerifiedRuntimeIsReusedAndAChangedOneIsMovedAsideAndUnpackedAgain() {
-        string dir = Path.Combine(Runtime(home), PayloadHash());
+        string dir = Path.Combine(Runtime(home), PayloadHash);
         string changed = Path.Combine(dir, "resources", "mappings.json");
         Assert.Equal(0, Run(home, "--verify-only"));
         DateTime written = File.GetLastWriteTimeUtc(changed);
@@ -62,8 +64,8 @@ public sealed class LauncherTests : IDisposable {
 
         File.AppendAllText(changed, "x");
         Assert.Equal(0, Run(home, "--verify-only"));
-        string aside = Assert.Single(Directory.GetDirectories(Runtime(home), PayloadHash() + ".previous-*"));
-        Assert.Matches("^[0-9a-f]{32}$", Path.GetFileName(aside).Substring(PayloadHash().Length + ".previous-".Length));
+        string aside = Assert.Single(Directory.GetDirectories(Runtime(home), PayloadHash + ".previous-*"));
+        Assert.Matches("^[0-9a-f]{32}$", Path.GetFileName(aside).Substring(PayloadHash.Length + ".previous-".Length));
         Assert.EndsWith("x", File.ReadAllText(Path.Combine(aside, "resources", "mappings.json")));
         AssertHoldsPayload(dir);
     }
@@ -92,7 +94,7 @@ public sealed class LauncherTests : IDisposable {
         return Path.Combine(dataHome, "BlueStarQiboToolbox", "Runtime");
     }
 
-    private static byte[] PayloadZip() {
+    private static byte[] ReadPayloadZip() {
         using (Stream stream = LauncherAssembly.GetManifestResourceStream("qibo.payload.zip"))
         using (MemoryStream copy = new MemoryStream()) {
             stream.CopyTo(copy);
@@ -100,12 +102,8 @@ public sealed class LauncherTests : IDisposable {
         }
     }
 
-    private static string PayloadHash() {
-        return Convert.ToHexStringLower(SHA256.HashData(PayloadZip()));
-    }
-
     private static void AssertHoldsPayload(string dir) {
-        using (ZipArchive archive = new ZipArchive(new MemoryStream(PayloadZip()))) {
+        using (ZipArchive archive = new ZipArchive(new MemoryStream(PayloadZip))) {
             foreach (ZipArchiveEntry entry in archive.Entries) {
                 using (Stream input = entry.Open())
                 using (MemoryStream expected = new MemoryStream()) {
@@ -136,8 +134,11 @@ public sealed class LauncherTests : IDisposable {
     private IEnumerable<int> HelperIds() {
         List<int> ids = new List<int>();
         foreach (string dir in Directory.GetDirectories("/proc")) {
-            if (int.TryParse(Path.GetFileName(dir), out int id) && CommandLine(id).Contains(home) && CommandLine(id).Contains("blue-star-helper.exe")) {
-                ids.Add(id);
+            if (int.TryParse(Path.GetFileName(dir), out int id)) {
+                string commandLine = CommandLine(id);
+                if (commandLine.Contains(home) && commandLine.Contains("blue-star-helper.exe")) {
+                    ids.Add(id);
+                }
             }
         }
         return ids;
