@@ -62,7 +62,7 @@ internal static class Launcher {
             }
         } catch {
             if (!verifyOnly) {
-                MessageBox.Show("工具箱未能启动。请确认当前用户的磁盘空间充足、下载文件完整，再重新打开。", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("工具箱未能启动。请确认当前用户的磁盘空间充足、下载文件完整，再重新打开。", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return 1;
         }
