@@ -35,8 +35,7 @@ internal static class Launcher {
             using (Mutex appMutex = new Mutex(false, appMutexName)) {
                 // A zero timeout only tests the mutex. A second launch focuses the running copy
                 // instead of waiting.
-                bool appStarted = Acquire(appMutex, 0);
-                if (!appStarted) {
+                if (!Acquire(appMutex, 0)) {
                     FocusExisting(dir);
                     return 0;
                 }
