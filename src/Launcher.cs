@@ -82,13 +82,13 @@ internal static class Launcher {
     }
 
     private static string PrepareRuntime() {
-        string localApp = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BlueStarQiboToolbox", "Runtime");
+        string runtimeRoot = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BlueStarQiboToolbox", "Runtime");
         // Every existing ancestor is checked before and after creation, so no part of the path may
         // be a reparse point.
-        CheckDirectory(localApp);
-        Directory.CreateDirectory(localApp);
-        CheckDirectory(localApp);
-        string dir = System.IO.Path.Combine(localApp, EmbeddedBuild.PayloadSha256);
+        CheckDirectory(runtimeRoot);
+        Directory.CreateDirectory(runtimeRoot);
+        CheckDirectory(runtimeRoot);
+        string dir = System.IO.Path.Combine(runtimeRoot, EmbeddedBuild.PayloadSha256);
         string mutexName = "Local\\QiboToolbox-Extract-" + UserKey() + "-" + EmbeddedBuild.PayloadSha256;
         using (Mutex mutex = new Mutex(false, mutexName)) {
             // Waits up to 30 seconds for another launcher that is extracting the same payload.
